@@ -1,0 +1,42 @@
+using System;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace BelbeNia
+{
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class ContactEdit : ContentPage
+	{
+		double ConId;
+		public ContactEdit (double ContactId)
+		{
+			InitializeComponent ();
+			ConId = ContactId;
+		}
+
+		protected override void OnAppearing()
+		{
+			base.OnAppearing();
+
+			// Runs on every appearance, so returning to this page sets the lock to "Y" again; Save
+			// is the only place here that sets it back to "N".
+			DataBaseInit.UpdateLocking_External(ConId, "Y", "COMCON");
+
+			DataBaseInit.ContactList ObjContact = DataBaseInit.GetContact_Local(ConId);
+			tvContactName.Text = ObjContact.ContactName;
+			tvPhone.Text = ObjContact.DirectPhone;
+			tvMobile.Text = ObjContact.Mobile;
+			tvEmail.Text = ObjContact.EMail;
+
+			// The XAML starts with Content hidden and the indicator showing; swapping them only
+			// after the fields are filled keeps blank entries off screen.
+			activityIndicator.IsVisible = false;
+			Content.IsVisible = true;
+		}
+
+		protected async void OnUpdateContact(Object sender,EventArgs e)
+		{
+			DataBaseInit.UpdateLocking_External(ConId, "N", "COMCON");
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace BelbeNia
+{
+    /// <summary>
+    /// Adds no members; a separate type lets platform renderers target it.
+    /// </summary>
+    public class CustomEntry:Entry { }
+}

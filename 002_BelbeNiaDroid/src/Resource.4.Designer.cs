@@ -1,0 +1,23 @@
+#pragma warning disable 1591
+
+namespace BelbeNia.Droid {
+	
+	
+	/// <summary>
+	///  Fake resource class to resolve design time issues.
+	///  This file will be overwritten by the resource generator
+	///  each time the app is compiled.
+	/// </summary>
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.1.111")]
+	public partial class Resource {
+		public partial class Style {
+			static Style() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Style() {
+			}
+		}
+	}
+}
+#pragma warning restore 1591
