@@ -15,6 +15,7 @@ namespace BelbeNia
         public App()
         {
             InitializeComponent();
+            ImageManager = new ImageItemManager(new SoapService());
             try
             {
                 DataBaseInit.CreateTables();

@@ -1,4 +1,3 @@
-using GarrozoTools;
 using System;
 
 

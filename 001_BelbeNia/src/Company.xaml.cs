@@ -10,7 +10,6 @@ using Telerik.XamarinForms.DataControls.ListView;
 
 using Plugin.DeviceInfo;
 using Environment = System.Environment;
-using MideZaConnection;
 
 namespace BelbeNia
 {

@@ -1,4 +1,3 @@
-using MideZaConnection;
 using System;
 
 using Xamarin.Forms;
@@ -8,7 +7,6 @@ using Xamarin.Essentials;
 
 namespace BelbeNia
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class CompanyDetail : ContentPage
     {
         private StackLayout activityIndicator;
@@ -56,10 +54,8 @@ namespace BelbeNia
         /// </summary>
         private void InitializeComponent()
         {
-            var tabViewTemplateLoader = new TabViewTemplateLoader { root = this };
-            var tabViewTemplate = new ControlTemplate(tabViewTemplateLoader.LoadDataTemplate);
+            var tabViewTemplate = HeaderTemplate;
             var resources = new ResourceDictionary();
-            tabViewTemplateLoader.parentValues = new object[] { tabViewTemplate, resources, this };
             resources.Add("TabViewTemplate", tabViewTemplate);
             Resources = resources;
 
@@ -234,8 +230,7 @@ namespace BelbeNia
             };
 
             // Contacts tab
-            var contactTemplateLoader = new ContactTemplateLoader { root = this };
-            var contactTemplate = new DataTemplate(contactTemplateLoader.LoadDataTemplate);
+            var contactTemplate = CreateContactTemplate();
             lvContacts = new ListView
             {
                 BackgroundColor = pageBackgroundColour,
@@ -268,8 +263,7 @@ namespace BelbeNia
                 Children = { JournalsMessage }
             };
 
-            var journalTemplateLoader = new JournalTemplateLoader { root = this };
-            var journalTemplate = new DataTemplate(journalTemplateLoader.LoadDataTemplate);
+            var journalTemplate = new DataTemplate(CreateJournalEntryCell);
             lvJournals = new ListView
             {
                 BackgroundColor = pageBackgroundColour,
@@ -303,9 +297,6 @@ namespace BelbeNia
             };
 
             var rootLayout = new StackLayout { Children = { activityIndicator, Content } };
-
-            contactTemplateLoader.parentValues = new object[] { contactTemplate, lvContacts, contactsGrid, contactsTab, tabView, Content, rootLayout, this };
-            journalTemplateLoader.parentValues = new object[] { journalTemplate, lvJournals, journalsLayout, journalsTab, tabView, Content, rootLayout, this };
 
             base.Content = rootLayout;
         }

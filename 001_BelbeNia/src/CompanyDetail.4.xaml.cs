@@ -2,50 +2,10 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
 
-using BelbeNia.Models;
-
 namespace BelbeNia
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class CompanyDetail : ContentPage
 	{
-		public CompanyDetail ()
-		{
-			// Named tabs and the grid come from the XAML, so they must be built before the
-			// handlers below attach to them.
-			InitializeComponent();
-
-            // Tap View
-            TapGestureRecognizer tapViewViewTap = new TapGestureRecognizer();
-            // Each tab is a plain view made tappable by its own recognizer; a tab without one does
-            // not respond to taps.
-            tapViewViewTap.Tapped += ShowCompany;
-            viewViewTab.GestureRecognizers.Add(tapViewViewTap);
-
-            // Tap Edit
-            TapGestureRecognizer tapViewEditTap = new TapGestureRecognizer();
-            tapViewEditTap.Tapped += EditCompany;
-            viewEditTab.GestureRecognizers.Add(tapViewEditTap);
-
-            // Tap Contacts
-            TapGestureRecognizer tapViewContactsTap = new TapGestureRecognizer();
-            tapViewContactsTap.Tapped += ShowCompanyContacts;
-            viewContactsTab.GestureRecognizers.Add(tapViewContactsTap);
-
-            // Tap Tickets
-            TapGestureRecognizer tapViewTicketsTap = new TapGestureRecognizer();
-            tapViewTicketsTap.Tapped += ShowCompanyTickets;
-            viewTicketsTab.GestureRecognizers.Add(tapViewTicketsTap);
-
-            // Tap Assets
-            TapGestureRecognizer tapViewAssetsTap = new TapGestureRecognizer();
-            tapViewAssetsTap.Tapped += ShowCompanyAssets;
-            viewAssetsTab.GestureRecognizers.Add(tapViewAssetsTap);
-
-            // Grid Tap Event
-            gridCompanyList.ItemTapped += CompanyListTapped;
-        }
-
         // Contact list row: name, position, hidden id, phone and e-mail buttons
         private DataTemplate CreateContactTemplate()
         {

@@ -1,30 +1,10 @@
-using BelbeNia.Tools;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using BelbeNia.GarrozoElriroConnector;
-using BelbeNia.Tools;
 
 namespace BelbeNia
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class CompanyDetail : ContentPage
     {
-        public CompanyDetail()
-        {
-            InitializeComponent();
-
-            // The template factory runs once per cell the list creates, so each entry gets its own
-            // fresh view tree; returning a shared view would let cells fight over one parent.
-            mListView.ItemTemplate = new DataTemplate(CreateJournalEntryCell);
-
-			mListView.ItemTapped += (s, e) =>
-            {
-                // Tapping only drops focus from the list; no navigation or selection handling
-                // happens here.
-                mListView.Unfocus();
-            };
-		}
-
         private static object CreateJournalEntryCell()
         {
             var journalSubject = new Label

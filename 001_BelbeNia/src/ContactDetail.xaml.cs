@@ -6,9 +6,7 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Plugin.Connectivity;
-using MideZaConnection;
 using Plugin.Messaging;
-using ZXing.Mobile;
 using Plugin.DeviceInfo;
 
 namespace BelbeNia

@@ -31,7 +31,7 @@ namespace BelbeNia
         /// </summary>
         public static string DBpath = DependencyService.Get<IFileHelper>().GetLocalFilePath("GarrozoPOD.db3");
         public static string DeviceId = DependencyService.Get<IDeviceHelper>().GetDeviceId();
-        public static string SoapUrl = "http://clientimages.example/FileService2.asmx";
+        public static string SoapUrl = Environment.GetEnvironmentVariable("GARROZO_IMAGE_SERVICE") ?? "http://clientimages.example/FileService2.asmx";
         /// <summary>
         /// Process-wide flags. They are plain statics with no locking, so readers and writers on
         /// different threads are not synchronised.
@@ -484,7 +484,7 @@ namespace BelbeNia
                     string DisplayVersion = "";
                     string LastSync = "";
                     string ErrorMessage = "";
-                    if (pda.AppRegister(ref DisplayVersion, ref Version, query.FirstOrDefault().DBKey, query.FirstOrDefault().UserName, query.FirstOrDefault().Password, query.FirstOrDefault().DeviceId, ref result, ref pErrCode, ref pErrText, ref AppLogin, ref LastSync, ref ErrorMessage) == GarrozoDataAccess.pdaResult.NoErrors)
+                    if (pda.AppRegister(ref DisplayVersion, ref Version, query.FirstOrDefault().DBKey, query.FirstOrDefault().UserName, query.FirstOrDefault().Password, query.FirstOrDefault().DeviceId, ref result, ref pErrCode, ref pErrText, ref AppLogin, ref LastSync, ref ErrorMessage) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                     {
                         // Only the exact text "Authenticated" counts as success. The three updates
                         // below then write every Registration row, which in practice is the single
@@ -525,7 +525,7 @@ namespace BelbeNia
             try
             {
                 var db = new SQLiteConnection(DBpath, true);
-                if (pda.AppLogout() == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.AppLogout() == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     db.Execute("DELETE FROM CompanyList");
                     // DropTable removes the table itself, so CreateTables has to run again before
@@ -577,7 +577,7 @@ namespace BelbeNia
                 callParams[1, 3] = SubView;
 
                 var db = new SQLiteConnection(DBpath, true);
-                if (pda.ExecStoredProc("app_JournalList", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("app_JournalList", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     // The rows are read from the first data table in the result, which the method
                     // reaches through Item(1).
@@ -659,7 +659,7 @@ namespace BelbeNia
                 callParams[1, 2] = ContactId;
 
                 var db = new SQLiteConnection(DBpath, true);
-                if (pda.ExecStoredProc("app_ContactList", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("app_ContactList", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     if (result != null && result.Count > 0)
                     {
@@ -744,7 +744,7 @@ namespace BelbeNia
                 callParams[0, 1] = "@update";
                 callParams[1, 1] = LastUpdate;
                                 
-                if (pda.ExecStoredProc("app_CustomerList", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("app_CustomerList", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     if (result != null && result.Count > 0)
                     {                       
@@ -817,7 +817,7 @@ namespace BelbeNia
                 callParams[0, 0] = "";
                 callParams[1, 0] = "";
 
-                if (pda.ExecStoredProc("pod_ManifestLineLoad", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("pod_ManifestLineLoad", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     if (result != null && result.Count > 0)
                     {
@@ -884,7 +884,7 @@ namespace BelbeNia
                 callParams[0, 0] = "";
                 callParams[1, 0] = "";
 
-                if (pda.ExecStoredProc("pod_StockTakeLoad", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("pod_StockTakeLoad", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     if (result != null && result.Count > 0)
                     {
@@ -914,7 +914,7 @@ namespace BelbeNia
                 callParams[0, 0] = "";
                 callParams[1, 0] = "";
 
-                if (pda.ExecStoredProc("pod_ManifestLoad", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("pod_ManifestLoad", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     if (result != null && result.Count > 0)
                     {
@@ -944,7 +944,7 @@ namespace BelbeNia
             object[,] callParams = new object[2, 2];
             callParams[0, 0] = "";
             callParams[1, 0] = "";
-            if (pda.ExecStoredProc("pod_CreateStockTake", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+            if (pda.ExecStoredProc("pod_CreateStockTake", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
             {
                 return true;
             }
@@ -1583,7 +1583,7 @@ namespace BelbeNia
 
                     callParams[0, 4] = "";
                     callParams[1, 4] = "";
-                    if (pda.ExecStoredProc("pod_ManifestLineComplete", callParams, ref resultSet) == GarrozoDataAccess.pdaResult.NoErrors)
+                    if (pda.ExecStoredProc("pod_ManifestLineComplete", callParams, ref resultSet) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                     {
                         return true;
                     }
@@ -1602,7 +1602,7 @@ namespace BelbeNia
 
                     callParams[0, 3] = "";
                     callParams[1, 3] = "";                    
-                    if (pda.ExecStoredProc("pod_ManifestLineComplete", callParams, ref resultSet) == GarrozoDataAccess.pdaResult.NoErrors)
+                    if (pda.ExecStoredProc("pod_ManifestLineComplete", callParams, ref resultSet) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                     {
                         return true;
                     }
@@ -1642,7 +1642,7 @@ namespace BelbeNia
                 callParams[1, 3] = Locked;
                 callParams[0, 4] = "@host";
                 callParams[1, 4] = Plugin.DeviceInfo.CrossDeviceInfo.Current.Id;
-                if (pda.ExecStoredProc("app_CreateLockingStatus", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("app_CreateLockingStatus", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     return true;
                 }
@@ -1673,7 +1673,7 @@ namespace BelbeNia
                 callParams[0, 2] = "";
                 callParams[1, 2] = "";
 
-                if (pda.ExecStoredProc("pod_ManifestStatusUpdate", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("pod_ManifestStatusUpdate", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     return true;
                 }
@@ -1703,7 +1703,7 @@ namespace BelbeNia
                 callParams[0, 2] = "@areacode";
                 callParams[1, 2] = AreaCode;
 
-                if (pda.ExecStoredProc("app_CheckLockingStatus", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("app_CheckLockingStatus", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     if (result != null && result.Count > 0)
                     {
@@ -1741,7 +1741,7 @@ namespace BelbeNia
                 callParams[1, 0] = GetManifestID();
                 callParams[0, 1] = "";
                 callParams[1, 1] = "";
-                if (pda.ExecStoredProc("pod_ManifestStatusCheck", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("pod_ManifestStatusCheck", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     if (result != null && result.Count > 0)
                     {
@@ -1814,7 +1814,7 @@ namespace BelbeNia
                 callParams[1, 4] = EMail;
                 callParams[0, 5] = "@contactid";
                 callParams[1, 5] = ContactId; 
-                if (pda.ExecStoredProc("app_UpdateContact", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("app_UpdateContact", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {                  
                     return true;
                 }
@@ -1847,7 +1847,7 @@ namespace BelbeNia
                 callParams[1, 4] = WebSite;
                 callParams[0, 5] = "@compid";
                 callParams[1, 5] = CompId;
-                if (pda.ExecStoredProc("app_UpdateCompany", callParams, ref result) == GarrozoDataAccess.pdaResult.NoErrors)
+                if (pda.ExecStoredProc("app_UpdateCompany", callParams, ref result) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                 {
                     return true;
                 }

@@ -217,7 +217,7 @@ namespace BelbeNia
                 SeparatorVisibility = SeparatorVisibility.None,
                 HasUnevenRows = true,
                 BackgroundColor = pageBackgroundColour,
-                ItemTemplate = new DataTemplate(LoadManifestLineTemplate)
+                ItemTemplate = new DataTemplate(CreateManifestLineCell)
             };
             lvManifestLines.ItemSelected += OnListViewItemSelected;
             mainLayout.Children.Add(lvManifestLines);

@@ -18,7 +18,7 @@ namespace BelbeNia
         /// </summary>
         private void OnHomeClick(object sender, EventArgs e)
         {
-            Application.Current.MainPage.Navigation.PushAsync(new GarrozoAppMainPage());
+            Application.Current.MainPage.Navigation.PushAsync(new GarrozoTabbedPage(0));
         }
         private void OnManClick(object sender, EventArgs e)
         {

@@ -1,5 +1,4 @@
 using GarrozoAndroidConnection;
-using MideZaConnection.Models;
 using Plugin.DeviceInfo;
 using System;
 using System.Threading.Tasks;
@@ -86,7 +85,7 @@ namespace BelbeNia
                 {
                     // On Success, RegStatus decides the outcome; any value other than
                     // "Authenticated" is shown to the user as the failure reason.
-                    if (DataBaseInit.pda.AppRegister(ref GUID, ref RegID, ebDBReg.Text, ebUN.Text, ebPW.Text, DeviceID, ref SalesRepName, ref BranchCode, ref RegStatus, ref RegKey, ref UN, ref PW) == GarrozoDataAccess.pdaResult.Success)
+                    if (DataBaseInit.pda.AppRegister(ref GUID, ref RegID, ebDBReg.Text, ebUN.Text, ebPW.Text, DeviceID, ref SalesRepName, ref BranchCode, ref RegStatus, ref RegKey, ref UN, ref PW) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                     {
                         if (RegStatus == "Authenticated")
                         {

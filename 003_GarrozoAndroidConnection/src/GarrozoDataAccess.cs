@@ -52,8 +52,10 @@ namespace GarrozoAndroidConnection
         #region Private Methods
         public void SetCtrlConnStr()
         {
-            cnControl = @"Data Source=203.0.113.10,6010;Initial Catalog=SysControl;uid=YOUR_USER;pwd=YOUR_PASSWORD;Persist Security Info=False";
-            cnControlAlt = @"Data Source=203.0.113.11,6085;Initial Catalog=SysControl;uid=YOUR_USER;pwd=YOUR_PASSWORD;Persist Security Info=False";
+            // GARROZO_CONTROL_SERVER, when set, replaces both the main and the alternative address.
+            string server = Environment.GetEnvironmentVariable("GARROZO_CONTROL_SERVER");
+            cnControl = @"Data Source=" + (server ?? "203.0.113.10,6010") + ";Initial Catalog=SysControl;uid=YOUR_USER;pwd=YOUR_PASSWORD;Persist Security Info=False";
+            cnControlAlt = @"Data Source=" + (server ?? "203.0.113.11,6085") + ";Initial Catalog=SysControl;uid=YOUR_USER;pwd=YOUR_PASSWORD;Persist Security Info=False";
         }
         /// <summary>
         /// Keeps the top 53 bits of a random 64-bit value and divides by 2^53, giving a double in
