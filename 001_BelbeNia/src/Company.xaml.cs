@@ -147,12 +147,11 @@ namespace BelbeNia
 
             else
             {
-                lvCustomers.ItemsSource = DataBaseInit.GetCustomer_Local().Where(i => i.CompanyName.ToLower().Contains(e.NewTextValue.ToLower()) || i.AccCode.ToLower().Contains(e.NewTextValue.ToLower()));
+                lvCustomers.ItemsSource = DataBaseInit.GetCustomer_Local().Where(i => i.CompanyName.ToLower().Contains(e.NewTextValue.ToLower()) || i.AccCode.ToLower().Contains(e.NewTextValue.ToLower()) || i.PrimaryContact.ToLower().Contains(e.NewTextValue.ToLower()));
             }
 
-            // The emptiness check also matches PrimaryContact, which the filter above does not, so
-            // a match only on primary contact hides the "No results" labels while the list shows
-            // nothing.
+            // The emptiness check matches the same fields as the filter above: name, account code
+            // and primary contact.
             if (!DataBaseInit.GetCustomer_Local().Where(i => i.CompanyName.ToLower().Contains(e.NewTextValue.ToLower()) || i.AccCode.ToLower().Contains(e.NewTextValue.ToLower()) || i.PrimaryContact.ToLower().Contains(e.NewTextValue.ToLower())).Any())
             {
                 NoResults.IsVisible = true;

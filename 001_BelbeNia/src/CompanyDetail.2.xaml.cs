@@ -65,6 +65,9 @@ namespace BelbeNia
 
             BackgroundColor = pageBackgroundColour;
             Title = "Company Detail";
+            var editItem = new ToolbarItem { Text = "Edit" };
+            editItem.Clicked += OnEditClick;
+            ToolbarItems.Add(editItem);
 
             Label CreateCaption(string text) => new Label
             {

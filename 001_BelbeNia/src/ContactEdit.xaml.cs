@@ -36,7 +36,18 @@ namespace BelbeNia
 
 		protected async void OnUpdateContact(Object sender,EventArgs e)
 		{
-			DataBaseInit.UpdateLocking_External(ConId, "N", "COMCON");
+			if (DataBaseInit.UpdateLocking_External(ConId, "N", "COMCON"))
+			{
+				if (DataBaseInit.UpdateContact_External(tvContactName.Text, tvPhone.Text, tvMobile.Text, tvEmail.Text, ConId))
+				{
+					System.Data.DataTable dtContacts = null;
+					if (DataBaseInit.GetContactExternal(ref dtContacts, -1, ConId))
+					{
+						await DisplayAlert("", "Contact successfully updated", "OK");
+					}
+				}
+			}
+			await Navigation.PopModalAsync();
 		}
 	}
 }

@@ -1347,8 +1347,7 @@ namespace BelbeNia
             }
         }
         /// <summary>
-        /// Sends the "S" lines to the server. The loop returns after the first line, so each call
-        /// sends at most one line.
+        /// Sends every "S" line to the server, stopping at the first line that fails.
         /// </summary>
         public static bool SyncManifest()
         {
@@ -1364,11 +1363,7 @@ namespace BelbeNia
                     if (UpdateManifestLine_External(rs._id, rs.Notes, rs.Signature,  rs.ModifiedDT, out update_error))
                     {
                         string status = "T";
-                        if (UpdateManifestLine_Local(rs._id, status, rs.Notes, false))
-                        {                            
-                            return true;
-                        }
-                        else
+                        if (!UpdateManifestLine_Local(rs._id, status, rs.Notes, false))
                         {
                             return false;
                         }
@@ -1559,7 +1554,7 @@ namespace BelbeNia
                 }
 
                 //End of file
-                if (pda.ProcHasParameter("pod_ManifestLineComplete", "@lineidss"))
+                if (pda.ProcHasParameter("pod_ManifestLineComplete", "@lineids"))
                 {
                     string lineDeleteIDs = "";
 
