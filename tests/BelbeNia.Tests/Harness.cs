@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using BelbeNia;
+using GarrozoAndroidConnection;
+using GarrozoServer;
+using PhoneHost;
+using Xamarin.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BelbeNia.Tests
+{
+    /// <summary>
+    /// One back office on free ports and one phone data folder per test; the phone can be started
+    /// (and restarted on the same data) as a user would.
+    /// </summary>
+    public sealed class Harness : IDisposable
+    {
+        public readonly BackOffice Server;
+        readonly string dir;
+        Phone phone;
+
+        public Harness()
+        {
+            dir = Path.Combine(Path.GetTempPath(), "garrozo-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Server = BackOffice.Start(uploadDir: Path.Combine(dir, "uploads"));
+            Environment.SetEnvironmentVariable("GARROZO_CONTROL_SERVER", Server.DataSource);
+        }
+
+        /// <summary>Starts the app; with a user, the phone already holds that registration.</summary>
+        public string Start(string user = null, string password = null)
+        {
+            phone?.Dispose();
+            phone = new Phone(() =>
+            {
+                DataBaseInit.DBpath = Path.Combine(dir, "GarrozoPOD.db3");
+                DataBaseInit.SoapUrl = Server.ImageServiceUrl;
+                DataBaseInit.pda = new GarrozoDataAccess();
+                DataBaseInit.stopExecution = false;
+                Company.IsCompaniesLoaded = false;
+                if (user != null)
+                {
+                    DataBaseInit.CreateTables();
+                    DataBaseInit.UpdateRegistration("", 0, "", "GarrozoDemo", "DEMO-KEY-0001", user, password, DataBaseInit.DeviceId, "", "");
+                }
+            });
+            return phone.Run("show");
+        }
+
+        public string Run(params string[] commands)
+        {
+            string screen = "";
+            foreach (var command in commands)
+            {
+                screen = phone.Run(command);
+            }
+            return screen;
+        }
+
+        public void Dispose()
+        {
+            phone?.Dispose();
+            Server.Dispose();
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+    }
+}
