@@ -1357,9 +1357,8 @@ namespace BelbeNia
                 string update_error = "";
                 foreach (var rs in db.Table<Manifest>().Where(rs => rs.LineStatus == "S"))
                 {
-                    // The server call has to run before the local "T" update. That update deletes
-                    // the line's ManifestLine rows, which UpdateManifestLine_External reads to
-                    // collect the deleted item ids.
+                    // The server call runs before the local "T" update, so a line whose call fails
+                    // keeps its "S" status for the next sync.
                     if (UpdateManifestLine_External(rs._id, rs.Notes, rs.Signature,  rs.ModifiedDT, out update_error))
                     {
                         string status = "T";
@@ -1420,9 +1419,9 @@ namespace BelbeNia
                 db.Execute("UPDATE Manifest set LineStatus = ?, Notes = ?, ModifiedDT = ? where _id = ? ", status, notes, DateTime.Now, LineID);
                 if (status == "T")
                 {
-                    // A completed line needs no item rows. They are removed here, so anything that
-                    // must read them has to run first.
-                    db.Execute("DELETE FROM ManifestLine where ManLineID = ? ", LineID);
+                    // A completed line needs no item rows. Items the driver removed are kept, so the
+                    // completion sent after this local update can still list their ids.
+                    db.Execute("DELETE FROM ManifestLine where ManLineID = ? AND Deleted <> 'Y'", LineID);
                 }
                 if (updateNotesExternally)
                 {

@@ -18,24 +18,24 @@ namespace BelbeNia.Tests
     public sealed class Harness : IDisposable
     {
         public readonly BackOffice Server;
-        readonly string dir;
+        public readonly string Dir;
         Phone phone;
 
         public Harness()
         {
-            dir = Path.Combine(Path.GetTempPath(), "garrozo-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            Server = BackOffice.Start(uploadDir: Path.Combine(dir, "uploads"));
+            Dir = Path.Combine(Path.GetTempPath(), "garrozo-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
+            Server = BackOffice.Start(uploadDir: Path.Combine(Dir, "uploads"));
             Environment.SetEnvironmentVariable("GARROZO_CONTROL_SERVER", Server.DataSource);
         }
 
         /// <summary>Starts the app; with a user, the phone already holds that registration.</summary>
-        public string Start(string user = null, string password = null)
+        public string Start(string user = null, string password = null, string key = "DEMO-KEY-0001")
         {
             phone?.Dispose();
             phone = new Phone(() =>
             {
-                DataBaseInit.DBpath = Path.Combine(dir, "GarrozoPOD.db3");
+                DataBaseInit.DBpath = Path.Combine(Dir, "GarrozoPOD.db3");
                 DataBaseInit.SoapUrl = Server.ImageServiceUrl;
                 DataBaseInit.pda = new GarrozoDataAccess();
                 DataBaseInit.stopExecution = false;
@@ -43,7 +43,7 @@ namespace BelbeNia.Tests
                 if (user != null)
                 {
                     DataBaseInit.CreateTables();
-                    DataBaseInit.UpdateRegistration("", 0, "", "GarrozoDemo", "DEMO-KEY-0001", user, password, DataBaseInit.DeviceId, "", "");
+                    DataBaseInit.UpdateRegistration("", 0, "", "GarrozoDemo", key, user, password, DataBaseInit.DeviceId, "", "");
                 }
             });
             return phone.Run("show");
@@ -63,7 +63,7 @@ namespace BelbeNia.Tests
         {
             phone?.Dispose();
             Server.Dispose();
-            try { Directory.Delete(dir, true); } catch (IOException) { }
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
     }
 }
