@@ -73,6 +73,10 @@ namespace PhoneHost
                 Lines.Add($"ALERT: {alert.Title} | {alert.Message}" + (alert.Accept != null ? $" [{alert.Accept}]" : "") +
                           (alert.Cancel != null ? $" [{alert.Cancel}]" : "") + (moreAlerts > 0 ? $" (+{moreAlerts} more)" : ""));
             Lines.Add("---");
+            // A flyout shows beside its detail while presented, or always when it splits in portrait.
+            foreach (var f in chain.OfType<FlyoutPage>())
+                if (f.IsPresented || f.FlyoutLayoutBehavior == FlyoutLayoutBehavior.Split || f.FlyoutLayoutBehavior == FlyoutLayoutBehavior.SplitOnPortrait)
+                    Walk(f.Flyout, Lines);
             if (!(leaf is IPageContainer<Page>)) Walk(leaf, Lines);
         }
 

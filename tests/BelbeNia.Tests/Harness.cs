@@ -49,6 +49,13 @@ namespace BelbeNia.Tests
             return phone.Run("show");
         }
 
+        /// <summary>Registers on the Register page as a user does, and waits for the tabbed page.</summary>
+        public string Register(string key, string user, string password)
+        {
+            Run("type ebDBReg " + key, "type ebUN " + user, "type ebPW " + password, "tap Register");
+            return Run("wait Tabs:");
+        }
+
         public string Run(params string[] commands)
         {
             string screen = "";
