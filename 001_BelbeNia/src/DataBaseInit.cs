@@ -163,7 +163,7 @@ namespace BelbeNia
             /// </summary>
             public string NoteStatus { get; set; }
             /// <summary>
-            /// Links each item to Manifest._id. Completing a line deletes its items by this key.
+            /// Links each item to Manifest._id. Completing a line deletes its items, but those the driver removed, by this key.
             /// </summary>
             public double ManLineID { get; set; }
             /// <summary>
@@ -1323,7 +1323,7 @@ namespace BelbeNia
             return 1;                  
         }
         /// <summary>
-        /// Marks the line completed ("T") locally only, which also deletes its item rows. error is
+        /// Marks the line completed ("T") locally only, which also deletes the item rows the driver did not remove. error is
         /// always left as "".
         /// </summary>
         public static bool UpdateManifestLine(double LineID, string Notes, out string error)
