@@ -1248,7 +1248,7 @@ namespace BelbeNia
         public static int GetManifestItemCount(double LineID)
         {
             var db = new SQLiteConnection(DBpath, true);
-            return db.Table<ManifestLine>().Count();
+            return db.Table<ManifestLine>().Where(rs => rs.ManLineID == LineID).Count();
         }
         public static DataBaseInit.CompanyList GetCustomerDetail_Local(double CompId)
         {

@@ -174,11 +174,11 @@ namespace BelbeNia
         {
             base.OnAppearing();
 
-            // Removes a Setting page left on the stack so Back from here does not return to it;
-            // only the first match is removed.
+            // Removes a Setting page (pushed inside its own NavigationPage) left on the stack so
+            // Back from here does not return to it; only the first match is removed.
             foreach (Page p in Navigation.NavigationStack)
             {
-                if (p.GetType().Name.ToUpper() == "SETTING")
+                if (((p as NavigationPage)?.RootPage ?? p).GetType().Name.ToUpper() == "SETTING")
                 {
                     Application.Current.MainPage.Navigation.RemovePage(p);
                     break;

@@ -78,6 +78,15 @@ namespace BelbeNia.Tests
         }
 
         [Fact]
+        public void ViewItemsShowsOnlyOnALineThatHasItems()
+        {
+            Line(2002).Items.Clear();
+            harness.Start("driver1", "pass1");
+            Assert.Contains("[View Items]", harness.Run("tap Open Manifest", "select lvManifestLines 1"));
+            Assert.DoesNotContain("[View Items]", harness.Run("back", "select lvManifestLines 2"));
+        }
+
+        [Fact]
         public void RemovedItemAndSignatureReachTheServerWhenTheJobIsCompleted()
         {
             harness.Start("driver1", "pass1");

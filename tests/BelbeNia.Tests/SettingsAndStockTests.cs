@@ -40,6 +40,7 @@ namespace BelbeNia.Tests
             Assert.Contains("ebDBReg = \"DEMO-KEY-0001\"", register);
             Assert.Empty(harness.Server.Store.Sessions);
             Assert.False(DataBaseInit.CheckRegistration());
+            Assert.DoesNotContain("Page: Settings", harness.Run("back"));
         }
 
         /// <summary>A CODE 128 barcode as a 24-bit BMP file.</summary>
