@@ -1,6 +1,7 @@
 // Part of the back-office stand-in: the in-memory store and the vendor's stored procedures computed from it.
 using System.Globalization;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
 namespace GarrozoServer;
@@ -57,6 +58,8 @@ public sealed class Store
     public List<DeviceDatabase> DeviceDatabases = new();
     public List<string> ErrorLog = new();
     public int StockTakesCreated, TdsPort;
+    /// <summary>Procedures that raise the given SQL error while they are listed here (set by a test).</summary>
+    [JsonIgnore] public Dictionary<string, SqlFault> Faults = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Take this lock around any change or multi-step read from outside.</summary>
     public object Sync { get; } = new();
 
@@ -120,6 +123,7 @@ public sealed class Store
         {
             if (proc.Equals("sp_executesql", IC)) return Query(S(p, "@stmt"), p);
             if (!Procs.ContainsKey(proc)) throw new SqlFault(2812, $"Could not find stored procedure '{proc}'.");
+            if (Faults.TryGetValue(proc, out var fault)) throw fault;
             Session s = null;
             if (!(proc.Equals("ctrl_AppRegister", IC) || proc.Equals("sys_AndroidUserConnect", IC) || proc.Equals("sys_ErrorLogCreation", IC))
                 && !Sessions.TryGetValue(S(p, "@sessionid"), out s))
