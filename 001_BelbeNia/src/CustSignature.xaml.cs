@@ -59,6 +59,8 @@ namespace BelbeNia
                 stream = _TakePicture.GetStream();
                 Stream signature = stream;
                 DataBaseInit.StoreSignature(_ManifestLineId, signature);
+                stream.Dispose();
+                _TakePicture.Dispose();
                 await Navigation.PopAsync();
             }
         }

@@ -203,7 +203,7 @@ namespace BelbeNia {
                 if (upd_MF) {
                     await Navigation.PopAsync();
                     
-                    await ExecuteTask(async () => {
+                    await ExecuteTask(() => {
                         bool upd = DataBaseInit.UpdateManifestLine_External(this._ManifestLineId, ebLineNotes.Text,
                                                                             DataBaseInit.GetManifestLineDetail(this._ManifestLineId).Signature,
                                                                             DataBaseInit.GetManifestLineDetail(this._ManifestLineId).ModifiedDT,
@@ -214,7 +214,7 @@ namespace BelbeNia {
                             bool upd_Local = DataBaseInit.UpdateManifestLine_Local(this._ManifestLineId, "S",
                                                                                    ebLineNotes.Text, false);
                             if (upd_Local) {
-                                // This code runs off the UI thread, so the alert and the list
+                                // This code runs off the UI thread, so the alerts and the list
                                 // refresh are posted to the main thread.
                                 Device.BeginInvokeOnMainThread(() =>
                                     { Application.Current.MainPage.DisplayAlert("", "Unable to Complete Note (ID: " + DataBaseInit.GetManifestLineDetail(this._ManifestLineId).AreaId.ToString() + ") Externally - Please Synchronise", "OK"); });
@@ -222,7 +222,8 @@ namespace BelbeNia {
                                     { ManifestList.ManList.ItemsSource = DataBaseInit.GetManifest_Local(); });
                             }
                             else {
-                                await DisplayAlert("", "Unable to Complete Manifest Locally - Please Synchronise", "OK");
+                                Device.BeginInvokeOnMainThread(() =>
+                                    { Application.Current.MainPage.DisplayAlert("", "Unable to Complete Manifest Locally - Please Synchronise", "OK"); });
                             }
                         }
                     });

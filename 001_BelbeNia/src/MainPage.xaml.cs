@@ -63,6 +63,7 @@ namespace BelbeNia
                 // checked again in the else branch below.
                 if (!DataBaseInit.GetManifestExternal(ref dtManifest))
                 {
+                    IsManifestAvailable = false;
                     DisplayAlert("", "Getting Manifest failed", "Ok");
                 }
                 else

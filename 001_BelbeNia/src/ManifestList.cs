@@ -348,6 +348,10 @@ namespace BelbeNia
             areaIdCaption.SetBinding(VisualElement.IsVisibleProperty, new Binding("AreaId", converter: Converter("CheckValidValue")));
             idColumn.Children.Add(areaIdCaption);
 
+            var tvAreaId = CreateIdLabel("AreaId");
+            RegisterName(nameScope, tvAreaId, "tvAreaId");
+            idColumn.Children.Add(tvAreaId);
+
             var despatchIdCaption = new Label
             {
                 Text = "ID: ",
@@ -360,10 +364,6 @@ namespace BelbeNia
             var tvDespatchId = CreateIdLabel("DespatchId");
             RegisterName(nameScope, tvDespatchId, "tvDespatchId");
             idColumn.Children.Add(tvDespatchId);
-
-            var tvAreaId = CreateIdLabel("AreaId");
-            RegisterName(nameScope, tvAreaId, "tvAreaId");
-            idColumn.Children.Add(tvAreaId);
 
             ids.Children.Add(idColumn);
 

@@ -114,7 +114,7 @@ namespace BelbeNia
                 return;
             }
 
-            // IsBusy stays true from here on every early exit path until it is reset.
+            // IsBusy is set from here and reset on every path below.
             DataBaseInit.IsBusy = true;
 
             // The completed lines are synchronised before the driver confirms dropping unfinished
@@ -137,12 +137,18 @@ namespace BelbeNia
             }
 
             // The local manifest is deleted only after the external update with "T" succeeds. If
-            // that update fails, the local copy is kept.
+            // that update fails, the local copy is kept and the driver is told.
             if (DataBaseInit.UpdateManifest_External("T"))
             {
+                DataBaseInit.IsBusy = false;
                 DataBaseInit.DeleteManifest_Local();
                 await DisplayAlert("", "Manifest Completed Successfully", "OK");
                 await Navigation.PopToRootAsync();               
+            }
+            else
+            {
+                DataBaseInit.IsBusy = false;
+                await DisplayAlert("", "Error Occured while completing the manifest - process abandoned", "OK");
             }
         }
 
@@ -156,9 +162,8 @@ namespace BelbeNia
 
         protected void OnDirectionsClick(object sender, System.EventArgs e)
         {
-            // The address is appended to the map URI without encoding. Each platform gets its own
-            // maps scheme.
-            string address = ((Button)sender).CommandParameter.ToString();
+            // The address is encoded into the map URI query. Each platform gets its own maps scheme.
+            string address = Uri.EscapeDataString(((Button)sender).CommandParameter.ToString());
             if (Device.RuntimePlatform == Device.Android)
                 Launcher.OpenAsync("geo:0,0?q=" + address);
             else if (Device.RuntimePlatform == Device.iOS)

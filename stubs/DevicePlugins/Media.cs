@@ -37,11 +37,13 @@ namespace Plugin.Media.Abstractions
         public int CustomPhotoSize { get; set; } = 100;
     }
 
-    public class MediaFile
+    public class MediaFile : System.IDisposable
     {
         public MediaFile(string path) => Path = path;
         public string Path { get; }
         /// <summary>The picture's bytes (read when called).</summary>
         public Stream GetStream() => new MemoryStream(File.ReadAllBytes(Path));
+        /// <summary>Nothing is held open here.</summary>
+        public void Dispose() { }
     }
 }

@@ -156,6 +156,13 @@ namespace BelbeNia.Tests
         {
             harness.Start("driver1", "pass1");
             harness.Run("tap Open Manifest");
+            harness.Server.Store.Faults["pod_ManifestStatusUpdate"] = new GarrozoServer.SqlFault(50000, "Manifest is in use");
+            Assert.Contains("Error Occured while completing the manifest - process abandoned [OK]", harness.Run("tap Complete Manifest", "answer Yes"));
+            Assert.False(DataBaseInit.IsBusy);
+            Assert.True(DataBaseInit.IsManifestLoaded());
+
+            harness.Server.Store.Faults.Clear();
+            harness.Run("answer OK");
             Assert.Contains("The lines that are not completed will be removed from this device. Continue? [Yes] [No]", harness.Run("tap Complete Manifest"));
             Assert.Contains("Manifest Completed Successfully", harness.Run("answer Yes"));
             Assert.Equal("T", harness.Server.Store.Manifests[0].Status);
