@@ -68,13 +68,15 @@ namespace BelbeNia
                 lvCustomers.ItemsSource = DataBaseInit.GetCustomer_Local();
                 IsCompaniesLoaded = true;
                 lvCustomers.IsVisible = true;
+                NoResults3.IsVisible = false;
+                CompanySearch.IsEnabled = true;
             }
             else
             {
                 lvCustomers.IsVisible = false;
                 NoResults3.IsVisible = true;
-                // With no local companies the search box is disabled, since filtering an empty
-                // list could only show "No results".
+                // With no local companies the search box is disabled until companies load, since
+                // filtering an empty list could only show "No results".
                 CompanySearch.IsEnabled = false;
             }
         }
@@ -117,6 +119,11 @@ namespace BelbeNia
                 if (string.IsNullOrEmpty(CompanySearch.Text) && !IsCompaniesLoaded)
                 {
                     CreateCompanies();
+                }
+                // Another Company page has loaded the companies; this one shows the local copy.
+                else if (lvCustomers.ItemsSource == null)
+                {
+                    LoadCompanyList();
                 }
             }
 

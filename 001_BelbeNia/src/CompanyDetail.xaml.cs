@@ -63,7 +63,8 @@ namespace BelbeNia
             capPhone.IsVisible = true;
             txtPhone.Text = company.Phone;
             capWebsite.IsVisible = true;
-            tvWebSite.CommandParameter = "http://" + company.Website;
+            // The scheme is added only to a website stored without one.
+            tvWebSite.CommandParameter = (company.Website.Contains("://") ? "" : "http://") + company.Website;
             txtWebSite.Text = company.Website;
             capLocationDetails.IsVisible = true;
             tvLocationDetails.Text = company.LocationDetails;
@@ -80,14 +81,17 @@ namespace BelbeNia
                 if (GetJournalsExternal(ref journalTable, this.CompanyId, -1, 1))
                 {
                     // The local journal query runs again for the binding below, so an empty result
-                    // shows the message and leaves the list unbound.
+                    // shows the message and clears the list, and journals hide the message.
                     if (GetJournal_Local(CompanyId).Count() == 0)
                     {
                         JournalsMessage.IsVisible = true;
                         JournalsMessageContainer.IsVisible = true;
+                        lvJournals.ItemsSource = null;
                     }
                     else
                     {
+                        JournalsMessage.IsVisible = false;
+                        JournalsMessageContainer.IsVisible = false;
                         lvJournals.ItemsSource = GetJournal_Local(CompanyId);
                     }
                 }
@@ -140,7 +144,7 @@ namespace BelbeNia
         protected void ClickCommand(Object sender, EventArgs e)
         {
             var company = GetCustomerDetail_Local(CompanyId);
-            Device.OpenUri(new Uri("http://" + company.Website));
+            Device.OpenUri(new Uri((company.Website.Contains("://") ? "" : "http://") + company.Website));
         }
 
         protected void ClickCommandPhone(Object sender, EventArgs e)

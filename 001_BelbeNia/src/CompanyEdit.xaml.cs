@@ -20,8 +20,8 @@ namespace BelbeNia
         //# Update for Company
         protected async void OnUpdateCompany(object sender, EventArgs e)
         {
-            // The lock is released first; if releasing fails, nothing is saved, and the screen
-            // still closes.
+            // The lock is released first; if releasing or saving fails, nothing is saved and the
+            // screen stays open with the edits.
             if (DataBaseInit.UpdateLocking_External(CompanyId,"N", "COM"))
             {
                 if (DataBaseInit.UpdateCompany_External(CompanyId, tvAccCode.Text, tvCompanyName.Text, tvPhone.Text, tvWebSite.Text))
@@ -31,12 +31,13 @@ namespace BelbeNia
                     {
                         await DisplayAlert("", "Company successfully updated", "OK");
                     }
-                    
+                    // The screen closes once the company is saved, even when the reload fails. The
+                    // success alert shows only when the reload succeeds too.
+                    await Navigation.PopModalAsync();
+                    return;
                 }
             }
-            // This runs on every path, so the screen closes even when the release, save or reload
-            // fails. The success alert shows only when all three succeed.
-            await Navigation.PopModalAsync();
+            await DisplayAlert("", "Company could not be updated - please try again", "OK");
         }
 
         protected override void OnAppearing()
@@ -46,6 +47,13 @@ namespace BelbeNia
             // The lock is taken after the fields are filled from the local copy, so the form shows
             // local data even if locking fails.
             DataBaseInit.UpdateLocking_External(CompanyId, "Y", "COM");
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            // Leaving without saving releases the lock taken on appearing.
+            DataBaseInit.UpdateLocking_External(CompanyId, "N", "COM");
         }
 
         private void LoadCompanyDetails()

@@ -89,15 +89,18 @@ namespace BelbeNia
                 {
                    
                     var Journals = DataBaseInit.GetJournalForContact_Local(ConId); 
-                    // With no journals the list is left unbound and the placeholder message and
-                    // its container are shown instead.
+                    // With no journals the list is cleared and the placeholder message and its
+                    // container are shown instead; journals hide them again.
                     if(!Journals.Any())
                     {
                         JournalsMessage.IsVisible = true;
                         JournalsMessageContainer.IsVisible = true;
+                        lvJournals.ItemsSource = null;
                     }
                    else
                     {
+                        JournalsMessage.IsVisible = false;
+                        JournalsMessageContainer.IsVisible = false;
                         lvJournals.ItemsSource = Journals;
                     }
                 }
@@ -143,9 +146,13 @@ namespace BelbeNia
         }
         protected void ClickCommandMobile(object sender, EventArgs e)
         {
-            // Unlike the direct phone and e-mail handlers, the mobile number is dialled without
-            // checking for the single-space marker.
+            // Like the direct phone and e-mail handlers, the single-space marker means no number.
             var cde = DataBaseInit.GetContact_Local(ConId);
+            if (cde.Mobile == " ")
+            {
+                DisplayAlert("", "No contact number available for this contact", "OK");
+                return;
+            }
 
             var phoneDialer = CrossMessaging.Current.PhoneDialer;
             if (phoneDialer.CanMakePhoneCall)

@@ -19,7 +19,7 @@ namespace BelbeNia
 			base.OnAppearing();
 
 			// Runs on every appearance, so returning to this page sets the lock to "Y" again; Save
-			// is the only place here that sets it back to "N".
+			// and leaving the page set it back to "N".
 			DataBaseInit.UpdateLocking_External(ConId, "Y", "COMCON");
 
 			DataBaseInit.ContactList ObjContact = DataBaseInit.GetContact_Local(ConId);
@@ -45,9 +45,18 @@ namespace BelbeNia
 					{
 						await DisplayAlert("", "Contact successfully updated", "OK");
 					}
+					await Navigation.PopModalAsync();
+					return;
 				}
 			}
-			await Navigation.PopModalAsync();
+			// The screen stays open with the edits when releasing the lock or saving fails.
+			await DisplayAlert("", "Contact could not be updated - please try again", "OK");
+		}
+
+		protected override void OnDisappearing()
+		{
+			base.OnDisappearing();
+			DataBaseInit.UpdateLocking_External(ConId, "N", "COMCON");
 		}
 	}
 }

@@ -207,8 +207,7 @@ namespace BelbeNia
             public double ContactId { get; set; }
         }
         /// <summary>
-        /// ContactList has no primary key. Even so, GetContact_Local uses Get&lt;&gt; by id, which
-        /// sqlite-net resolves through a primary key.
+        /// ContactList has no primary key, so GetContact_Local looks the contact up by ContactId.
         /// </summary>
         public class ContactList
         {
@@ -603,13 +602,14 @@ namespace BelbeNia
         }
         /// <summary>
         /// Replaces the whole journal table with pdt. The delete runs before the transaction
-        /// starts, so an exception part-way leaves the table emptied or partly filled.
+        /// starts, so an exception part-way rolls the inserts back and leaves the table emptied.
         /// </summary>
         public static bool StoreJournal_Local(DataTable pdt)
         {
+            SQLiteConnection db = null;
             try
             {
-                var db = new SQLiteConnection(DBpath, true);
+                db = new SQLiteConnection(DBpath, true);
 
                 db.Query<JournalList>("delete from JournalList");
                 db.BeginTransaction();
@@ -636,6 +636,9 @@ namespace BelbeNia
             }
             catch (Exception ex)
             {
+                // A row that cannot be stored ends the open transaction, so the database stays
+                // writable.
+                db?.Rollback();
                 return false;
             }
         }
@@ -683,9 +686,10 @@ namespace BelbeNia
         /// </summary>
         public static bool StoreContact_Local(DataTable pdt)
         {
+            SQLiteConnection db = null;
             try
             {
-                var db = new SQLiteConnection(DBpath, true);
+                db = new SQLiteConnection(DBpath, true);
 
                 db.Query<ContactList>("delete from ContactList");
                 db.BeginTransaction();
@@ -712,6 +716,9 @@ namespace BelbeNia
             }
             catch (Exception ex)
             {
+                // A row that cannot be stored ends the open transaction, so the database stays
+                // writable.
+                db?.Rollback();
                 return false;
             }
         }
@@ -768,9 +775,10 @@ namespace BelbeNia
         /// </summary>
         public static bool StoreCompany_Local(DataTable pdt)
         {
+            SQLiteConnection db = null;
             try
             {
-                var db = new SQLiteConnection(DBpath, true);
+                db = new SQLiteConnection(DBpath, true);
                 DateTime LastUpdate = GetLastUpdate();
                 db.BeginTransaction();
 
@@ -802,6 +810,9 @@ namespace BelbeNia
             }
             catch
             {
+                // A row that cannot be stored ends the open transaction, so the database stays
+                // writable.
+                db?.Rollback();
                 return false;
             }
         }
@@ -1263,7 +1274,7 @@ namespace BelbeNia
         public static DataBaseInit.ContactList GetContact_Local(double ContactId)
         {
             var db = new SQLiteConnection(DBpath, true);
-            return db.Get<ContactList>(ContactId);
+            return db.Query<ContactList>("select * from ContactList where ContactId = ?", ContactId).First();
         }
         public static List<DataBaseInit.JournalList> GetJournalForContact_Local(double ContactId)
         {

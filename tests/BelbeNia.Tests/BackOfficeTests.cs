@@ -58,6 +58,17 @@ namespace BelbeNia.Tests
         }
 
         [Fact]
+        public void AJournalRowThatCannotBeStoredLeavesTheDatabaseWritable()
+        {
+            DataTable journals = null;
+            Assert.True(DataBaseInit.GetJournalsExternal(ref journals, 101, -1, 1));
+            journals.Rows[1]["CompId"] = DBNull.Value;
+            Assert.False(DataBaseInit.StoreJournal_Local(journals));
+            Assert.True(DataBaseInit.GetJournalsExternal(ref journals, 101, -1, 1));
+            Assert.Equal(2, DataBaseInit.GetJournal_Local(101).Count);
+        }
+
+        [Fact]
         public void SyncSendsEveryPendingLineAndStopsAtTheFirstFailure()
         {
             DataBaseInit.UpdateManifestLine_Local(2001, "S", "one");

@@ -47,6 +47,7 @@ namespace BelbeNia.Tests
         [Fact]
         public void CompanyDetailShowsContactsJournalsAndSavesAnEdit()
         {
+            harness.Server.Store.Companies.First(c => c.CompId == 109).WebSite = "http://www.3d-design.example";
             harness.Start("driver1", "pass1");
             var detail = harness.Run("tap Companies", "select lvCustomers 2");
             Assert.Contains("CompanyHeaderLabel: Acme Office Supplies", detail);
@@ -57,15 +58,32 @@ namespace BelbeNia.Tests
             Assert.Contains("2. Ben Hart | Buyer", harness.Run("tap Contacts"));
             Assert.Contains("Quarterly stationery review", harness.Run("tap Journals"));
 
+            // The page shows the journals again each time it reappears, here after leaving the edit page unsaved.
+            var journals = harness.Server.Store.Journals.ToList();
+            lock (harness.Server.Store.Sync) harness.Server.Store.Journals.RemoveAll(j => j.CompId == 101);
+            var noJournals = harness.Run("tap Edit", "back");
+            Assert.Empty(harness.Server.Store.Locks);
+            Assert.Contains("There are no journals to show for this company.", noJournals);
+            Assert.DoesNotContain("Quarterly stationery review", noJournals);
+            lock (harness.Server.Store.Sync) harness.Server.Store.Journals = journals;
+            var again = harness.Run("tap Edit", "back");
+            Assert.Contains("Quarterly stationery review", again);
+            Assert.DoesNotContain("There are no journals", again);
+
             harness.Server.Store.SetLock("COM", 101, "another-phone");
             Assert.Contains("Company is currently locked for editing [OK]", harness.Run("tap Edit"));
             harness.Server.Store.SetLock("COM", 101, null);
             harness.Run("answer OK", "tap Edit", "type tvCompanyName Acme Office Supplies Ltd");
+            harness.Server.Store.Faults["app_UpdateCompany"] = new GarrozoServer.SqlFault(50000, "Company is in use");
+            Assert.Contains("Company could not be updated - please try again [OK]", harness.Run("tap Save"));
+            Assert.Contains("tvCompanyName = \"Acme Office Supplies Ltd\"", harness.Run("answer OK"));
+            harness.Server.Store.Faults.Clear();
             Assert.Contains("Company successfully updated [OK]", harness.Run("tap Save"));
             Assert.Contains("CompanyHeaderLabel: Acme Office Supplies Ltd", harness.Run("answer OK"));
             Assert.Equal("Acme Office Supplies Ltd", harness.Server.Store.Companies.First(c => c.CompId == 101).CompanyName);
             Assert.Empty(harness.Server.Store.Locks);
             Assert.Contains("| Acme Office Supplies Ltd", harness.Run("back", "type CompanySearch acme"));
+            Assert.Contains("phone: open http://www.3d-design.example", harness.Run("type CompanySearch 3d", "select lvCustomers 1", "tap txtWebSite"));
         }
 
         [Fact]
@@ -78,6 +96,13 @@ namespace BelbeNia.Tests
             Assert.Contains("phone: dial", harness.Run("tap txtMobile"));
             Assert.Contains("phone: mail", harness.Run("tap btnEmail"));
 
+            // A contact is looked up by its id among the contacts the company page stored.
+            harness.Run("back", "tap Contacts");
+            harness.Server.Store.Faults["app_ContactList"] = new GarrozoServer.SqlFault(50000, "Contacts are in use");
+            Assert.Contains("ContactHeaderLabel: Ben Hart", harness.Run("select lvContacts 2"));
+            harness.Server.Store.Faults.Clear();
+            harness.Run("back", "tap Company", "tap txtPrimaryContact");
+
             var journal = harness.Run("tap Journals", "select lvJournals 1");
             Assert.Contains("JournalSubject: Quarterly stationery review", journal);
             Assert.Contains("Day: 14", journal);
@@ -87,7 +112,9 @@ namespace BelbeNia.Tests
             Assert.Contains("Category: MEETING", journal);
             Assert.Contains("Time: 10:45", journal);
 
-            harness.Run("back", "tap Edit", "type tvMobile 07700 900999");
+            harness.Run("back", "tap Edit", "back");
+            Assert.Empty(harness.Server.Store.Locks);
+            harness.Run("tap Edit", "type tvMobile 07700 900999");
             Assert.Contains("Contact successfully updated [OK]", harness.Run("tap Save"));
             harness.Run("answer OK");
             Assert.Equal("07700 900999", harness.Server.Store.Contacts.First(c => c.ContactId == 201).Mobile);

@@ -89,9 +89,12 @@ namespace BelbeNia.Tests
         public void StockTabNeedsAConnection()
         {
             harness.Start("driver1", "pass1");
+            harness.Run("tap Companies");
             CrossConnectivity.Current = new Offline();
             Assert.Contains("An active network connection is required to access this tab [OK]", harness.Run("tap Stock"));
             Assert.Contains("Tabs: Manifests* | Companies | Stock", harness.Run("answer OK"));
+            // The tabbed page opened here shows the companies loaded before.
+            Assert.Contains("2. ACME01    | Acme Office Supplies", harness.Run("tap Companies"));
         }
 
         [Fact]
