@@ -41,7 +41,8 @@ namespace BelbeNia
                 else
                     MainPage = new NavigationPage(new Register());
             }
-            catch(Exception ex) { }
+            // A start-up failure is shown instead of leaving the app without a page.
+            catch(Exception ex) { MainPage = new ContentPage { Content = new Label { Text = "Start-up Failed: " + ex.Message } }; }
         }
         protected override void OnStart()
         {

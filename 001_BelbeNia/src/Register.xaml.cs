@@ -92,8 +92,8 @@ namespace BelbeNia
                             await SetRegisterButton("#6fcbd1", "Authenticated...");
                             await Task.Delay(2000);
 
-                            // If CreateTables returns false nothing is shown and the button stays
-                            // on "Authenticated...", though input is re-enabled below.
+                            // If CreateTables returns false the failure is shown and the button
+                            // reset.
                             if (DataBaseInit.CreateTables() == true)
                             {
                                 await SetRegisterButton("#6fcbd1", "Updating Device...");
@@ -124,6 +124,11 @@ namespace BelbeNia
                                     await DisplayAlert("", "Registration Failed", "OK");
                                     await SetRegisterButton("#FF7F50", "Register");
                                 }
+                            }
+                            else
+                            {
+                                await DisplayAlert("", "Registration Failed", "OK");
+                                await SetRegisterButton("#FF7F50", "Register");
                             }
                         }
                         else

@@ -15,8 +15,6 @@ namespace BelbeNia
             InitializeComponent();
             NavigationPage.SetHasBackButton(this, true);
             NavigationPage.SetHasNavigationBar(this, false);
-            // The page is its own binding context so bindings can reach the colors list.
-            BindingContext = this;
 
             colors = new List<Colors>();
             colors.Add(new Colors("Red"));
@@ -26,6 +24,9 @@ namespace BelbeNia
             colors.Add(new Colors("#E82583"));
             colors.Add(new Colors("Purple"));
             colors.Add(new Colors("Yellow"));
+            // The page is its own binding context, set once the colors list is filled so bindings
+            // see its colors.
+            BindingContext = this;
         }
 
         protected override void OnAppearing()
