@@ -103,12 +103,12 @@ namespace GarrozoAndroidConnection
                 {
                     case "1":
                     case "3":
-                        // 10r+48 rounds to 48..58, so a ':' can appear when r is close to 1.
-                        KeyValue = KeyValue.ToString() + (char)Convert.ToInt32(10 * NextRandomDouble() + 48);
+                        // 10r is truncated to 0..9, so each digit '0'..'9' is equally likely.
+                        KeyValue = KeyValue.ToString() + (char)((int)(10 * NextRandomDouble()) + 48);
                         break;
                     case "2":
-                        // 26r+65 rounds to 65..91, so a '[' can appear when r is close to 1.
-                        KeyValue = KeyValue.ToString() + (char)Convert.ToInt32(26 * NextRandomDouble() + 65);
+                        // 26r is truncated to 0..25, so each letter 'A'..'Z' is equally likely.
+                        KeyValue = KeyValue.ToString() + (char)((int)(26 * NextRandomDouble()) + 65);
                         break;
                 }
             }
@@ -140,13 +140,12 @@ namespace GarrozoAndroidConnection
 
                 // Open runs on a pool thread with a 10-second limit; on timeout the open may still
                 // complete in the background on the same ControlConn.
-                if (!Task.Run(() => ControlConn.Open()).Wait(TimeSpan.FromSeconds(10)))
+                if (!Task.Run(() => { try { ControlConn.Open(); } catch (SqlException) { } }).Wait(TimeSpan.FromSeconds(10)))
                 {
                     return "Could Not Open Connection To Security Server - Please Check Network & Try Again";
                 }
-                // The alternate server is tried only when the first open finished without an
-                // exception but the state is not Open; an exception from the first open goes to
-                // the catch and skips it.
+                // The alternate server is tried when the first open failed and the state is not
+                // Open; an exception from the alternate open goes to the catch.
                 if (ControlConn.State != ConnectionState.Open)
                 {
                     ControlConn.Close();
@@ -258,8 +257,9 @@ namespace GarrozoAndroidConnection
                 sqlDataReader.Close();
                 return pdaResult.pda_SUCCESS;
             }
-            catch
+            catch (Exception err)
             {
+                Error = err.Message;
                 return pdaResult.pda_NODATABASE;
             }
             finally
@@ -532,7 +532,8 @@ namespace GarrozoAndroidConnection
 
             object[,] ErrorText;
 
-            pResult = pdaResult.pda_SUCCESS;
+            // An SQL error that no rule in the SqlException handler classifies still fails the call.
+            pResult = pdaResult.pda_SQLERROR;
 
             if (ResultData != null)
             {
@@ -572,8 +573,8 @@ namespace GarrozoAndroidConnection
                 {
                     spExecute.Parameters.AddWithValue(Params[0, i].ToString(), Params[1, i]);
                 }
-                // Errors from the query itself are caught here and returned as pda_SQLERROR, so
-                // the SqlException handler below only sees exceptions thrown before execution.
+                // Other errors from the query itself are caught here and returned as pda_SQLERROR;
+                // SQL errors go on to the SqlException handler below.
                 try
                 {
                     sqlDataReader = spExecute.ExecuteReader();
@@ -584,7 +585,7 @@ namespace GarrozoAndroidConnection
                     sqlDataReader.Close();
                     return pdaResult.pda_SUCCESS;
                 }
-                catch (Exception err)
+                catch (Exception err) when (!(err is SqlException))
                 {
                     return pdaResult.pda_SQLERROR;
                 }
@@ -594,7 +595,8 @@ namespace GarrozoAndroidConnection
             {
                 try
                 {
-                    ErrorText = new object[2, SQLError.Errors.Count];
+                    // Rows are number, message and log flag; columns start at 1.
+                    ErrorText = new object[3, SQLError.Errors.Count + 1];
                     ErrorMsg = "Error(s) - ";
                     for (i = 0; i <= SQLError.Errors.Count - 1; i++)
                     {
@@ -646,7 +648,7 @@ namespace GarrozoAndroidConnection
                     for (i = 1; i <= ErrorText.GetUpperBound(1); i++)
                     {
                         // Only entries flagged "Y" are written to the error log.
-                        if (ErrorText[2, i].ToString() == "Y")
+                        if (Convert.ToString(ErrorText[2, i]) == "Y")
                         {
                             spParams = new object[2, 5];
                             spParams[0, 1] = "@sessionid";
@@ -662,11 +664,11 @@ namespace GarrozoAndroidConnection
                             spError.CommandType = CommandType.StoredProcedure;
                             spError.CommandText = "sys_ErrorLogCreation";
                             spError.Connection = GarrozoConn;
-                            // This inner loop reuses i, the counter of the loop it sits inside, so
-                            // the outer loop does not resume where it stopped.
-                            for (i = 0; i <= spParams.GetUpperBound(1); i++)
+                            // Slot 0 stays empty, and the inner loop has its own counter so the outer
+                            // loop resumes where it stopped.
+                            for (int p = 1; p <= spParams.GetUpperBound(1); p++)
                             {
-                                spError.Parameters.AddWithValue(spParams[0, i].ToString(), spParams[1, i]);
+                                spError.Parameters.AddWithValue(spParams[0, p].ToString(), spParams[1, p]);
                             }
                             spError.ExecuteNonQuery();
                             spError.Dispose();

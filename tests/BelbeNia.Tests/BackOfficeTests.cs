@@ -58,6 +58,19 @@ namespace BelbeNia.Tests
         }
 
         [Fact]
+        public void ProcedureErrorsAreClassifiedAndWarningsLogged()
+        {
+            GarrozoDataCollection result = null;
+            object[,] Update() => new object[,] { { "", "@update" }, { "", new DateTime(2000, 1, 1) } };
+            var faults = harness.Server.Store.Faults;
+            faults["app_CustomerList"] = new GarrozoServer.SqlFault(55518, "55518 - No rights to the customer list");
+            Assert.Equal(GarrozoDataAccess.pdaResult.pda_PERMSERROR, DataBaseInit.pda.ExecStoredProc("app_CustomerList", Update(), ref result));
+            faults["app_CustomerList"] = new GarrozoServer.SqlFault(50000, "Warning - the customer list is being rebuilt");
+            Assert.Equal(GarrozoDataAccess.pdaResult.pda_SQLERROR, DataBaseInit.pda.ExecStoredProc("app_CustomerList", Update(), ref result));
+            Assert.Equal(new[] { "50000 SQL Error - app_CustomerList: Warning - the customer list is being rebuilt" }, harness.Server.Store.ErrorLog);
+        }
+
+        [Fact]
         public void AJournalRowThatCannotBeStoredLeavesTheDatabaseWritable()
         {
             DataTable journals = null;
