@@ -143,8 +143,8 @@ namespace BelbeNia
 
         protected void ClickCommand(Object sender, EventArgs e)
         {
-            var company = GetCustomerDetail_Local(CompanyId);
-            Device.OpenUri(new Uri((company.Website.Contains("://") ? "" : "http://") + company.Website));
+            // The link's parameter holds the website with its scheme (set in LoadCompanyDetail).
+            Device.OpenUri(new Uri(((TappedEventArgs)e).Parameter.ToString()));
         }
 
         protected void ClickCommandPhone(Object sender, EventArgs e)
