@@ -44,16 +44,16 @@ namespace BelbeNia
 
         object FirstLetterKeyExtractor(object arg)
         {
-            DataBaseInit.CompanyList contact = arg as DataBaseInit.CompanyList;
-            if (contact != null)
+            DataBaseInit.CompanyList company = arg as DataBaseInit.CompanyList;
+            if (company != null)
             {
                 // Substring(0, 1) throws on an empty CompanyName and a null name throws too; names
                 // starting with a digit share one "#" group instead of one group per digit.
-                if (contact.CompanyName.Substring(0, 1).All(Char.IsDigit))
+                if (company.CompanyName.Substring(0, 1).All(Char.IsDigit))
                 {
                     return "#";
                 }
-                return contact.CompanyName.Substring(0, 1).ToUpper();
+                return company.CompanyName.Substring(0, 1).ToUpper();
             }
             // A null key is returned for items that are not CompanyList.
             return null;

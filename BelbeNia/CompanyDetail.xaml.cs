@@ -165,11 +165,11 @@ namespace BelbeNia
 
         public void ClickContactPhone(Object sender, EventArgs e)
         {
-            var Contact = ((Button)sender).CommandParameter.ToString();
+            var phonenumber = ((Button)sender).CommandParameter.ToString();
 
             // A single space is the value bound for a contact with no number; any other text,
             // including an empty string, goes to the dialer.
-            if (Contact == " ")
+            if (phonenumber == " ")
             {
                 DisplayAlert("", "No contact number available for this contact", "OK");
             }
@@ -177,14 +177,14 @@ namespace BelbeNia
             {
                 var phoneCallTask = CrossMessaging.Current.PhoneDialer;
                 if (phoneCallTask.CanMakePhoneCall)
-                    phoneCallTask.MakePhoneCall(Contact);
+                    phoneCallTask.MakePhoneCall(phonenumber);
             }
         }
 
         public void ClickContactEmail(Object sender, EventArgs e)
         {
-            var Contact = ((Button)sender).CommandParameter.ToString();
-            if (Contact == " ")
+            var email = ((Button)sender).CommandParameter.ToString();
+            if (email == " ")
             {
                 DisplayAlert("", "No email address available for this contact", "OK");
 
@@ -194,7 +194,7 @@ namespace BelbeNia
                 var emailMessager = CrossMessaging.Current.EmailMessenger;
                 if (emailMessager.CanSendEmail)
                 {
-                    emailMessager.SendEmail(Contact);
+                    emailMessager.SendEmail(email);
                 }
             }          
         }

@@ -31,10 +31,10 @@ namespace BelbeNia
         protected async void OnEditClick(object sender, EventArgs e)
         {
             // A true result lets the edit go ahead; false means the contact is locked by someone
-            // else, so the branches below read the opposite way to the variable name.
-            bool IsLocked = DataBaseInit.LockingCheck_External(ConId, "COMCON");
+            // else.
+            bool IsUnlocked = DataBaseInit.LockingCheck_External(ConId, "COMCON");
 
-            if (IsLocked == true)
+            if (IsUnlocked == true)
             {
                     await Navigation.PushModalAsync(new NavigationPage(new ContactEdit(ConId)));
             }

@@ -475,15 +475,15 @@ namespace BelbeNia
                 var query = db.Table<Registration>().Select(rs => rs);
                 if (query.Count() > 0)
                 {
-                    string result = "";
-                    string pErrCode = "";
+                    string CompanyName = "";
+                    string DBName = "";
                     string pErrText = "";
-                    string AppLogin = "";
+                    string LoginName = "";
                     double Version = 0.0;
                     string DisplayVersion = "";
-                    string LastSync = "";
+                    string EMail = "";
                     string ErrorMessage = "";
-                    if (pda.AppRegister(ref DisplayVersion, ref Version, query.FirstOrDefault().DBKey, query.FirstOrDefault().UserName, query.FirstOrDefault().Password, query.FirstOrDefault().DeviceId, ref result, ref pErrCode, ref pErrText, ref AppLogin, ref LastSync, ref ErrorMessage) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
+                    if (pda.AppRegister(ref DisplayVersion, ref Version, query.FirstOrDefault().DBKey, query.FirstOrDefault().UserName, query.FirstOrDefault().Password, query.FirstOrDefault().DeviceId, ref CompanyName, ref DBName, ref pErrText, ref LoginName, ref EMail, ref ErrorMessage) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                     {
                         // Only the exact text "Authenticated" counts as success. The three updates
                         // below then write every Registration row, which in practice is the single
@@ -491,7 +491,7 @@ namespace BelbeNia
                         if (pErrText == "Authenticated")
                         {
                             //Save app login user here
-                            db.Execute("update Registration set LoginName = ?",AppLogin);
+                            db.Execute("update Registration set LoginName = ?",LoginName);
                             db.Execute("update Registration set Version = ?", Version);
                             db.Execute("update Registration set DisplayVersion = ?", DisplayVersion);
                             return "";

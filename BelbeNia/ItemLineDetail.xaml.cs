@@ -46,9 +46,9 @@ namespace BelbeNia
         {
             // Reads the id the XAML binds to this row's trash image (its first recognizer's
             // CommandParameter, set to LineID); a null parameter throws here.
-            TapGestureRecognizer x = ((Image)sender).GestureRecognizers[0] as TapGestureRecognizer;
+            TapGestureRecognizer delButton = ((Image)sender).GestureRecognizers[0] as TapGestureRecognizer;
 
-            String NoteLineID = x.CommandParameter.ToString();
+            String NoteLineID = delButton.CommandParameter.ToString();
 
             bool answer = await DisplayAlert("", "Remove this Item?", "Yes", "No");
 

@@ -51,14 +51,14 @@ namespace BelbeNia
 
         async void OnRegisterBTNClick(object sender, EventArgs e)
         {
-            string SalesRepName = "";
-            string BranchCode = "";
+            string CompanyName = "";
+            string DBName = "";
             string RegStatus = "";
-            string RegKey = "";
-            double RegID = 0;
-            string UN = "";
-            string PW = "";
-            string GUID = "";
+            string LoginName = "";
+            double Version = 0;
+            string EMail = "";
+            string Error = "";
+            string DisplayVersion = "";
             string DeviceID;
 
             // Input is blocked while registration runs so a second tap or edit cannot start
@@ -85,7 +85,7 @@ namespace BelbeNia
                 {
                     // On Success, RegStatus decides the outcome; any value other than
                     // "Authenticated" is shown to the user as the failure reason.
-                    if (DataBaseInit.pda.AppRegister(ref GUID, ref RegID, ebDBReg.Text, ebUN.Text, ebPW.Text, DeviceID, ref SalesRepName, ref BranchCode, ref RegStatus, ref RegKey, ref UN, ref PW) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
+                    if (DataBaseInit.pda.AppRegister(ref DisplayVersion, ref Version, ebDBReg.Text, ebUN.Text, ebPW.Text, DeviceID, ref CompanyName, ref DBName, ref RegStatus, ref LoginName, ref EMail, ref Error) == GarrozoDataAccess.pdaResult.pda_SUCCESS)
                     {
                         if (RegStatus == "Authenticated")
                         {
@@ -99,7 +99,7 @@ namespace BelbeNia
                                 await SetRegisterButton("#6fcbd1", "Updating Device...");
                                 await Task.Delay(2000);
 
-                                if (DataBaseInit.UpdateRegistration(GUID, RegID, SalesRepName, BranchCode, ebDBReg.Text, ebUN.Text, ebPW.Text, DeviceID, RegKey, UN) == true)
+                                if (DataBaseInit.UpdateRegistration(DisplayVersion, Version, CompanyName, DBName, ebDBReg.Text, ebUN.Text, ebPW.Text, DeviceID, LoginName, EMail) == true)
                                 {
                                     await SetRegisterButton("#00e64d", "Successfully Registered");
                                     await Task.Delay(2000);
@@ -139,14 +139,14 @@ namespace BelbeNia
                     }
                     else
                     {
-                        // When AppRegister does not return Success, PW carries the message to
-                        // show; an empty PW falls back to the network message.
-                        if (PW == "")
+                        // When AppRegister does not return Success, Error carries the message to
+                        // show; an empty Error falls back to the network message.
+                        if (Error == "")
                         {
-                            PW = "Could Not Connect - Please Check Your Network Connection & Try Again";
+                            Error = "Could Not Connect - Please Check Your Network Connection & Try Again";
                         }
 
-                        await DisplayAlert("", PW, "OK");
+                        await DisplayAlert("", Error, "OK");
                         await SetRegisterButton("#FF7F50", "Register");
                     }
                 }
