@@ -7,8 +7,8 @@ namespace BelbeNia {
     using Xamarin.Forms.Xaml;
     
     
-    [global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
-    public partial class LineDetail : global::Xamarin.Forms.ContentPage {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class LineDetail : ContentPage {
         private double _ManifestLineId;
         private string _AreaCode;
         public string LineStatus { get; set; }
@@ -21,8 +21,8 @@ namespace BelbeNia {
         public LineDetail(double LineId) {
             this.InitializeComponent();
             
-            global::Xamarin.Forms.NavigationPage.SetHasNavigationBar(this, true);
-            global::Xamarin.Forms.NavigationPage.SetHasBackButton(this, true);
+            NavigationPage.SetHasNavigationBar(this, true);
+            NavigationPage.SetHasBackButton(this, true);
             this._ManifestLineId = LineId;
             DataBaseInit.Manifest mlstatus = DataBaseInit.GetManifestLineDetail(this._ManifestLineId);
             this.LineStatus = mlstatus.LineStatus;
@@ -39,39 +39,39 @@ namespace BelbeNia {
             DataBaseInit.Manifest res = DataBaseInit.GetManifestLineDetail(this._ManifestLineId);
             this.tvLineDetail.Text = res.LineDetail;
             this.ebLineNotes.Text = res.Notes;
-            this.tvCompanyName.Text = (res.CompanyName == "" ? "" : res.CompanyName);
+            this.tvCompanyName.Text = res.CompanyName;
             // A box count of -1 means no count. The text is blanked here and QuantityBox is hidden
             // below.
             this.tvQuantity.Text = (res.Boxes == -1 ? "" : res.Boxes.ToString());
             this.tvDespatchId.Text = (res.AreaId == -1 ? "" : res.AreaId.ToString());
-            this.tvSalesOrderIDs.Text = (res.SalesOrderIDs == "" ? "" : res.SalesOrderIDs);
+            this.tvSalesOrderIDs.Text = res.SalesOrderIDs;
             // Only "STKDEL" reads as Delivery. Any other code, including empty, reads as
             // Collection, but an empty code hides this label further down.
             this.tvAreaCode.Text = (res.AreaCode == "STKDEL" ? "Delivery" : "Collection");
             // The phone number and email travel to the click handlers as CommandParameter. An
             // empty value makes the handler show an alert instead of dialling or composing.
-            this.btnPhone.CommandParameter = (res.ContactPhone == "" ? "" : res.ContactPhone);
-            this.btnEmail.CommandParameter = (res.ContactEmail == "" ? "" : res.ContactEmail);
+            this.btnPhone.CommandParameter = res.ContactPhone;
+            this.btnEmail.CommandParameter = res.ContactEmail;
             this.btnPhone.BackgroundColor = (res.ContactPhone == "" ? Color.LightGray : Color.FromHex("#6fcbd1"));
             this.btnEmail.BackgroundColor = (res.ContactEmail == "" ? Color.LightGray : Color.FromHex("#6fcbd1"));
             // The hold warning shows only when the value is exactly "True". Empty or any other
             // text hides it.
-            this.tvHoldStatus.IsVisible = (res.OnHoldStatus == "" ? false : (res.OnHoldStatus == "True" ? true : false));
-            this.tvCompanyName.IsVisible = res.CompanyName != "" ? true : false;
-            this.tvDespatchId.IsVisible = res.AreaId != -1 ? true : false;
+            this.tvHoldStatus.IsVisible = res.OnHoldStatus == "True";
+            this.tvCompanyName.IsVisible = res.CompanyName != "";
+            this.tvDespatchId.IsVisible = res.AreaId != -1;
             // Visibility compares against a single space, while the colour and parameter above
             // compare against empty. So an empty contact leaves the button visible but grey, and
             // tapping it gives the alert.
-            this.btnPhone.IsVisible = res.ContactPhone != " " ? true : false;
-            this.btnEmail.IsVisible = res.ContactEmail != " " ? true : false;
-            this.tvDespatchIdCaption.IsVisible = res.AreaId != -1 ? true : false;
-            this.QuantityBox.IsVisible = res.Boxes != -1 ? true : false;
-            this.tvAreaCode.IsVisible = res.AreaCode != "" ? true : false;
-            this.tvSalesOrderIDsCaption.IsVisible = res.SalesOrderIDs != "" ? true : false;
-            this.btnLines.IsVisible = (DataBaseInit.GetManifestItemCount(_ManifestLineId) == 0 ? false : true);
+            this.btnPhone.IsVisible = res.ContactPhone != " ";
+            this.btnEmail.IsVisible = res.ContactEmail != " ";
+            this.tvDespatchIdCaption.IsVisible = res.AreaId != -1;
+            this.QuantityBox.IsVisible = res.Boxes != -1;
+            this.tvAreaCode.IsVisible = res.AreaCode != "";
+            this.tvSalesOrderIDsCaption.IsVisible = res.SalesOrderIDs != "";
+            this.btnLines.IsVisible = DataBaseInit.GetManifestItemCount(_ManifestLineId) != 0;
             // The lambda returns this same stream every time the image asks for its content.
-            MemoryStream stream1 = new MemoryStream(res.Signature);
-            this.imgSignature.Source = ImageSource.FromStream(() => stream1);
+            MemoryStream signatureStream = new MemoryStream(res.Signature);
+            this.imgSignature.Source = ImageSource.FromStream(() => signatureStream);
 
             // Status "T" locks signature, skip and complete. Status "S" leaves only Complete
             // usable. Any other status keeps the enabled state and colours set in the XAML.
@@ -107,20 +107,20 @@ namespace BelbeNia {
         }
         
         public void OnPhoneClick(object sender, EventArgs e) {
-            string certTypeString = ((System.Object)((Button)sender).CommandParameter).ToString();
-            if (certTypeString == "") {
+            string phonenumber = ((Button)sender).CommandParameter.ToString();
+            if (phonenumber == "") {
                 DisplayAlert("", "No contact number available for this company", "OK");
             }
             else {
                 var phoneDialer = CrossMessaging.Current.PhoneDialer;
                 if (phoneDialer.CanMakePhoneCall) {
-                    phoneDialer.MakePhoneCall(certTypeString);
+                    phoneDialer.MakePhoneCall(phonenumber);
                 }
             }
         }
         
         public void OnEmailClick(object sender, EventArgs e) {
-            string text = ((System.Object)((Button)sender).CommandParameter).ToString();
+            string text = ((Button)sender).CommandParameter.ToString();
             if (text == "") {
                 DisplayAlert("", "No email address available for this company", "OK");
             }
