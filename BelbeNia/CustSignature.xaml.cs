@@ -57,8 +57,7 @@ namespace BelbeNia
                 // only closes the page; this page never sets the flag back to true.
                 signatureUsed = false;
                 stream = _TakePicture.GetStream();
-                Stream signature = stream;
-                DataBaseInit.StoreSignature(_ManifestLineId, signature);
+                DataBaseInit.StoreSignature(_ManifestLineId, stream);
                 stream.Dispose();
                 _TakePicture.Dispose();
                 await Navigation.PopAsync();

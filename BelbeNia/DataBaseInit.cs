@@ -1342,8 +1342,7 @@ namespace BelbeNia
             error = "";
             try
             {
-                string status = "T";
-                if (UpdateManifestLine_Local(LineID, status, Notes, false))
+                if (UpdateManifestLine_Local(LineID, "T", Notes, false))
                 {
                     return true;
                 }
@@ -1372,8 +1371,7 @@ namespace BelbeNia
                     // keeps its "S" status for the next sync.
                     if (UpdateManifestLine_External(rs._id, rs.Notes, rs.Signature,  rs.ModifiedDT, out update_error))
                     {
-                        string status = "T";
-                        if (!UpdateManifestLine_Local(rs._id, status, rs.Notes, false))
+                        if (!UpdateManifestLine_Local(rs._id, "T", rs.Notes, false))
                         {
                             return false;
                         }
@@ -1545,7 +1543,6 @@ namespace BelbeNia
         /// </summary>
         public static bool UpdateManifestLine_External(double LineID, string Notes, byte[] Signature, DateTime CompletedDT, out string update_error)
         {                     
-            string result = "";
             update_error = "";
             try
             {                
@@ -1616,10 +1613,7 @@ namespace BelbeNia
             }
             catch (Exception eX)
             {
-                result = eX.Message;
-                
-                               
-                update_error = result;
+                update_error = eX.Message;
                 return false;
             }
         }
@@ -1974,7 +1968,7 @@ namespace BelbeNia
                         // For example, AreaId 12, company "Name", status T and _id 345 give "12
                         // (Name) : Completed 345" followed by four spaces. The trailing spaces are
                         // trimmed after the loop.
-                        areaCode = areaCode + rs.AreaId.ToString() + " (" + rs.CompanyName.Trim() +") : " + strStatus.ToString() + " " + rs._id.ToString() + "    ";
+                        areaCode = areaCode + rs.AreaId.ToString() + " (" + rs.CompanyName.Trim() +") : " + strStatus + " " + rs._id.ToString() + "    ";
                     }
                     areaCode = areaCode.TrimEnd();                    
                     object[,] callParams = new object[2, 4];
