@@ -1931,7 +1931,7 @@ namespace BelbeNia
         {
             try
             {
-                string areaCode = "";
+                string dbInfo = "";
                 string strStatus = "";
                 var db = new SQLiteConnection(DBpath, true);
                 string LoginName = GetLoginName();
@@ -1968,16 +1968,16 @@ namespace BelbeNia
                         // For example, AreaId 12, company "Name", status T and _id 345 give "12
                         // (Name) : Completed 345" followed by four spaces. The trailing spaces are
                         // trimmed after the loop.
-                        areaCode = areaCode + rs.AreaId.ToString() + " (" + rs.CompanyName.Trim() +") : " + strStatus + " " + rs._id.ToString() + "    ";
+                        dbInfo = dbInfo + rs.AreaId.ToString() + " (" + rs.CompanyName.Trim() +") : " + strStatus + " " + rs._id.ToString() + "    ";
                     }
-                    areaCode = areaCode.TrimEnd();                    
+                    dbInfo = dbInfo.TrimEnd();                    
                     object[,] callParams = new object[2, 4];
                     callParams[0, 0] = "";
                     callParams[1, 0] = "";
                     callParams[0, 1] = "@user";
                     callParams[1, 1] = LoginName;
                     callParams[0, 2] = "@dbinfo";
-                    callParams[1, 2] = areaCode;
+                    callParams[1, 2] = dbInfo;
                     callParams[0, 3] = "@manid";
                     callParams[1, 3] = ManId;
                     // The result is ignored. Once the call is made the method returns true.
